@@ -21,7 +21,13 @@ namespace ZalraTro
             var mutexSecurity = new MutexSecurity();
             mutexSecurity.AddAccessRule(mutexAccessRule);
 
-            _mutex.SetAccessControl(mutexSecurity);
+            try
+            {
+                _mutex.SetAccessControl(mutexSecurity);
+            }
+            catch (PlatformNotSupportedException)
+            {
+            }
         }
 
         public FileLocker(int timeOut)

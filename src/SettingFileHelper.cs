@@ -100,7 +100,7 @@ namespace ZalraTro {
                 XmlNodeList productsNodes = document.SelectNodes(xPath);
                 if (productsNodes != null && productsNodes.Count == 0) {
                     RemoveSettingsFileDocument(XmlType.ProductSetting, productKey);
-                    Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\TechSmith\Updater\Installers", true);
+                    Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ObsaDex\Updater\Installers", true);
                 }
             }
         }
@@ -290,13 +290,16 @@ namespace ZalraTro {
             document.Save(filename);
 
             // Setup file to allow users to save here
-            FileSecurity fileSecurity = File.GetAccessControl(filename);
+            try {
+                FileSecurity fileSecurity = File.GetAccessControl(filename);
 
-            var securityIdentifier = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            var identity = (NTAccount)securityIdentifier.Translate(typeof(NTAccount));
-            fileSecurity.AddAccessRule(new FileSystemAccessRule(identity, FileSystemRights.FullControl, AccessControlType.Allow));
+                var securityIdentifier = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+                var identity = (NTAccount)securityIdentifier.Translate(typeof(NTAccount));
+                fileSecurity.AddAccessRule(new FileSystemAccessRule(identity, FileSystemRights.FullControl, AccessControlType.Allow));
 
-            File.SetAccessControl(filename, fileSecurity);
+                File.SetAccessControl(filename, fileSecurity);
+            } catch (PlatformNotSupportedException) {
+            }
             return document;
         }
 
