@@ -40,6 +40,7 @@ namespace ZalraTro
                 if (_hasHandle == false)
                 {
                     Logging.Error("FileLocker error: Timeout waiting for exclusive access on SingleInstance");
+                    _mutex.Close();
                     throw new TimeoutException("Timeout waiting for exclusive access on SingleInstance");
                 }
             }

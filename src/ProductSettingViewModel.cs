@@ -59,6 +59,7 @@ namespace ZalraTro
                 }
 
                 _productName = value;
+                _productAndVersion = new KeyValuePair<string, string>(_productName, _currentVersion);
                 if (_defaultConstruction == false)
                 {
                     Logging.Info(string.Format(CultureInfo.InvariantCulture, "ProductSettingViewModel: ProductName = {0}", _productName));

@@ -93,6 +93,7 @@ namespace ZalraTro
                 _productName = value;
                 if (_defaultConstruction == false)
                 {
+                    _productAndVersion = new KeyValuePair<string, string>(_productName, _currentVersion);
                     Logging.Info(string.Format(CultureInfo.InvariantCulture, "ProductSettingViewModel: ProductName = {0}", _productName));
 
                     UpdateValuesFromTheSettingsFile();

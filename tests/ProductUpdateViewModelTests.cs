@@ -39,6 +39,18 @@ namespace ZalraTro.Tests
                 Assert.False(read.NextVersionAlreadyInstalled());
                 SettingFileHelper.CreateDefaultSettingsForProduct(Product("ObsaDex Editor", "3.2"));
                 Assert.True(read.NextVersionAlreadyInstalled());
+
+                SettingFileHelper.CreateDefaultSettingsForProduct(Product("ObsaDex Viewer", "3.1"));
+                read.ProductName = "ObsaDex Viewer";
+                read.CurrentStatus = StatusValue.DownloadFailed;
+                read.SaveToSettingsFile();
+            }
+
+            using (var editor = new ProductUpdateViewModel(Editor))
+            using (var viewer = new ProductUpdateViewModel(Product("ObsaDex Viewer", "3.1")))
+            {
+                Assert.Equal(StatusValue.DownloadComplete, editor.CurrentStatus);
+                Assert.Equal(StatusValue.DownloadFailed, viewer.CurrentStatus);
             }
         }
 
