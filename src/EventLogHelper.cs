@@ -14,8 +14,7 @@ namespace ZalraTro
                 WriteToLogger(msg, entryType);
                 if (EventLog.SourceExists("ObsaDex Updater"))
                 {
-                    EventLog eventLog = null;
-                    using (eventLog = new EventLog())
+                    using (var eventLog = new EventLog())
                     {
                         eventLog.Source = "ObsaDex Updater";
                         eventLog.WriteEntry(msg, entryType);
