@@ -191,7 +191,7 @@ namespace ZalraTro
             catch (System.ComponentModel.Win32Exception e)
             {
                 Logging.Info(string.Format(CultureInfo.InvariantCulture, "LaunchUpdater: checking to see if process {0} is running caused exception {1}.",
-                    new object[] { "SOLVOFENUpdClt.exe", e.ToString() }));
+                    "SOLVOFENUpdClt.exe", e.ToString()));
                 skipLaunch = true;
             }
             
