@@ -358,8 +358,8 @@ namespace ZalraTro {
             if (type == XmlType.ProductUpdate) {
                 filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"ObsaDex\Updater") + 
                     @"\" + 
-                    productKey.Key.ToString() + "-" +
-                    productKey.Value.ToString() +
+                    productKey.Key + "-" +
+                    productKey.Value +
                     ".xml";
             } else {
                 filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"ObsaDex\Updater") + @"\Settings.xml";
